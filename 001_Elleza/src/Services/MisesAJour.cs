@@ -278,7 +278,7 @@ public sealed class MisesAJour : IDisposable
         /* Le repos doit se voir deux passages de suite avant d'installer,
          * sauf en essai. */
         if (!_reposVu && !_essai) { _reposVu = true; return; }
-        Installer(MiseAJour.Relance.Lancer);
+        Installer(MiseAJour.Relance.Cachee);
     }
 
     /// <summary>
@@ -317,9 +317,9 @@ public sealed class MisesAJour : IDisposable
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(chemin)!
             });
-            // With Relance.Pas the installer runs alongside the app, which keeps running;
+            // With Relance.Aucune the installer runs alongside the app, which keeps running;
             // otherwise the app closes so the installer can restart it.
-            if (relance != MiseAJour.Relance.Pas) _quitter();
+            if (relance != MiseAJour.Relance.Aucune) _quitter();
             return true;
         }
         catch (Exception e)

@@ -1,0 +1,138 @@
+using Elleza.Core.Coque;
+using Elleza.Core.Services;
+using Elleza.Services;
+using Microsoft.UI.Dispatching;
+using Microsoft.Web.WebView2.Core;
+
+namespace Elleza;
+
+/// <summary>
+/// La coque : les réglages, le serveur, la fenêtre principale et l'assistant, les messages de leurs
+/// pages, les actions du bureau et les mises à jour.
+/// </summary>
+public sealed partial class Coque
+{
+    /// <summary>
+    /// Le pont des pages : la page poste les messages que MessagePage lit et reçoit ceux que
+    /// MessageFenetre écrit.
+    /// </summary>
+    private const string Pont = """
+        window.elleza = {
+          envoyer: m => window.chrome.webview.postMessage(m),
+          ecouter: f => window.chrome.webview.addEventListener('message', e => f(e.data)),
+        };
+        """;
+
+    private readonly DispatcherQueue _ui;
+    private readonly string _fichier = Path.Combine(Chemins.Dossier, "reglages.json");
+    private readonly ReglagesCoque _reglages;
+    private Uri _serveur;
+    private FenetreWeb? _principale;
+    private FenetreWeb? _assistant;
+    private MisesAJour? _misesAJour;
+
+    public Coque(DispatcherQueue ui)
+    {
+        _ui = ui;
+        _reglages = ReglagesCoque.Charger(_fichier);
+        _serveur = Navigation.Depart(Environment.GetEnvironmentVariable("ELLEZA_SERVEUR"), _reglages.Serveur ?? "");
+    }
+
+    /// <summary>Vrai une fois l'icône posée dans la zone de notification.</summary>
+    public bool IconePresente { get; private set; }
+
+    private void Enregistrer()
+    {
+        try { _reglages.Enregistrer(_fichier); }
+        catch (Exception e) { Journal.Ecrire("réglages", e); }
+    }
+
+    public async Task DemarrerAsync(ActionBureau action)
+    {
+        var environnement = await CoreWebView2Environment.CreateWithOptionsAsync(
+            null, Path.Combine(Chemins.Dossier, "WebView2"), new CoreWebView2EnvironmentOptions());
+        _principale = new FenetreWeb("principale", _reglages, Enregistrer);
+        _assistant = new FenetreWeb("assistant", _reglages, Enregistrer);
+        _principale.Arrivee += SurArrivee;
+        _principale.Message += SurMessage;
+        _assistant.Message += SurMessage;
+        await _principale.DemarrerAsync(environnement, _serveur, () => _serveur, Pont);
+        await _assistant.DemarrerAsync(environnement, Navigation.Assistant(_serveur), () => _serveur, Pont);
+
+        _misesAJour = MisesAJour.Creer(_ui, _reglages, Enregistrer, AuReposAsync, () => App.Courante.Quitter());
+        Agir(action);
+    }
+
+    /// <summary>Au repos : aucune fenêtre au premier plan, et aucune occupée.</summary>
+    private async Task<bool> AuReposAsync() =>
+        _principale is { } p && _assistant is { } a && !p.AuPremierPlan && !a.AuPremierPlan
+        && !await p.OccupeeAsync() && !await a.OccupeeAsync();
+
+    /// <summary>La fenêtre principale arrive sur un espace ou un serveur local : il devient le serveur.</summary>
+    private void SurArrivee(FenetreWeb fenetre, Uri adresse)
+    {
+        if (!(Navigation.EstEspace(adresse) || adresse.IsLoopback) || Navigation.MemeOrigine(adresse, _serveur))
+            return;
+        _serveur = Navigation.Origine(adresse);
+        _reglages.Serveur = _serveur.AbsoluteUri;
+        Enregistrer();
+        _assistant?.Aller(Navigation.Assistant(_serveur));
+    }
+
+    private void SurMessage(FenetreWeb fenetre, MessagePage message)
+    {
+        switch (message)
+        {
+            case MessagePage.Principale:
+                _principale?.Montrer();
+                break;
+            case MessagePage.Reessayer:
+                fenetre.Recharger();
+                break;
+            case MessagePage.Montrer m:
+                _principale?.Montrer();
+                _principale?.EnvoyerQuandPrete(MessageFenetre.Montrer(m.Adresse!, m.Tache!));
+                break;
+            case MessagePage.Ecran e when fenetre == _principale:
+                _assistant?.EnvoyerQuandPrete(MessageFenetre.Ecran(e.Texte));
+                break;
+            case MessagePage.Ouvrir o:
+                FenetreWeb.OuvrirAuDehors(o.Adresse);
+                break;
+            case MessagePage.Theme t:
+                _reglages.Clair = t.Clair;
+                Enregistrer();
+                _principale?.AppliquerTheme(t.Clair);
+                _assistant?.AppliquerTheme(t.Clair);
+                break;
+        }
+    }
+
+    /// <summary>Fait ce qu'une action du bureau demande.</summary>
+    public void Agir(ActionBureau action)
+    {
+        switch (action.Effet)
+        {
+            case EffetBureau.Montrer:
+                _principale?.Montrer();
+                break;
+            case EffetBureau.NouvelleTache:
+                _principale?.Montrer();
+                _principale?.EnvoyerQuandPrete(MessageFenetre.Action("nouvelle"));
+                break;
+            case EffetBureau.Assistant:
+                _assistant?.Montrer();
+                _assistant?.EnvoyerQuandPrete(MessageFenetre.Action(action.Nom, action.Texte));
+                break;
+            case EffetBureau.Retour:
+                _principale?.Montrer();
+                _principale?.EnvoyerQuandChargee(MessageFenetre.Url(action.Texte!));
+                break;
+        }
+    }
+
+    public void Fermer()
+    {
+        _misesAJour?.Dispose();
+    }
+}
