@@ -60,6 +60,7 @@ public sealed partial class Coque
         await _assistant.DemarrerAsync(environnement, Navigation.Assistant(_serveur), () => _serveur, Pont);
 
         _misesAJour = MisesAJour.Creer(_ui, _reglages, Enregistrer, AuReposAsync, () => App.Courante.Quitter());
+        DemarrerZone();
         Agir(action);
     }
 
@@ -77,6 +78,7 @@ public sealed partial class Coque
         _reglages.Serveur = _serveur.AbsoluteUri;
         Enregistrer();
         _assistant?.Aller(Navigation.Assistant(_serveur));
+        if (IconePresente) PoserIcone(Natif.Win32.NIM_MODIFY);
     }
 
     private void SurMessage(FenetreWeb fenetre, MessagePage message)
@@ -134,5 +136,6 @@ public sealed partial class Coque
     public void Fermer()
     {
         _misesAJour?.Dispose();
+        FermerZone();
     }
 }

@@ -82,6 +82,13 @@ public class ZoneNotificationTests
         Assert.Equal(cacher, ZoneNotification.CacherALaFermeture(quitter, icone));
 
     [Fact]
+    public void Chaque_entree_du_menu_a_son_texte()
+    {
+        var textes = Textes.LireResw(Path.Combine(AppContext.BaseDirectory, "Resources.resw"));
+        Assert.All(ZoneNotification.Menu.Where(m => m.Cle is not null), m => Assert.NotEmpty(textes[m.Cle!]));
+    }
+
+    [Fact]
     public void Infobulle_rognee()
     {
         Assert.Equal(new string('a', 127), ZoneNotification.Infobulle("  " + new string('a', 200)));
