@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Elleza.Core.Coque;
 using Elleza.Core.Services;
 using Elleza.Services;
@@ -30,6 +31,7 @@ public sealed partial class Coque
     private FenetreWeb? _principale;
     private FenetreWeb? _assistant;
     private MisesAJour? _misesAJour;
+    private ServeurLocal? _local;
 
     public Coque(DispatcherQueue ui)
     {
@@ -61,6 +63,9 @@ public sealed partial class Coque
 
         _misesAJour = MisesAJour.Creer(_ui, _reglages, Enregistrer, AuReposAsync, () => App.Courante.Quitter());
         DemarrerZone();
+        _local = new ServeurLocal(() => _serveur, u => SurUiAsync(() => _principale.CookiesAsync(u)),
+            route => SurUiAsync(() => Task.FromResult(Repondre(route))));
+        _local.Demarrer();
         Agir(action);
     }
 
@@ -133,8 +138,53 @@ public sealed partial class Coque
         }
     }
 
+    /// <summary>Ce que la coque répond à l'API locale : l'état, une action, un texte dit à l'assistant.</summary>
+    private (int Statut, string Json) Repondre(ApiLocale.Route route)
+    {
+        switch (route)
+        {
+            case ApiLocale.Route.Etat:
+                return (200, JsonSerializer.Serialize(new
+                {
+                    version = typeof(Coque).Assembly.GetName().Version?.ToString(3),
+                    serveur = _serveur.AbsoluteUri,
+                    principale = _principale?.Affichee ?? false,
+                    assistant = _assistant?.Affichee ?? false,
+                    miseAJour = _misesAJour?.VersionPrete,
+                }));
+            case ApiLocale.Route.Action { Nom: "assistant" }:
+                _assistant?.Montrer();
+                break;
+            case ApiLocale.Route.Action { Nom: "cacher" }:
+                _principale?.Cacher();
+                _assistant?.Cacher();
+                break;
+            case ApiLocale.Route.Action a:
+                Agir(new ActionBureau(a.Nom));
+                break;
+            case ApiLocale.Route.Dire d:
+                Agir(new ActionBureau("dire", d.Texte));
+                break;
+        }
+        return (200, """{"ok":true}""");
+    }
+
+    /// <summary>Fait tourner une tâche sur le fil de l'interface et en rend le résultat.</summary>
+    private Task<T> SurUiAsync<T>(Func<Task<T>> tache)
+    {
+        var fin = new TaskCompletionSource<T>();
+        if (!_ui.TryEnqueue(async () =>
+            {
+                try { fin.SetResult(await tache()); }
+                catch (Exception e) { fin.SetException(e); }
+            }))
+            fin.SetException(new InvalidOperationException("le fil de l'interface est arrêté"));
+        return fin.Task;
+    }
+
     public void Fermer()
     {
+        _local?.Dispose();
         _misesAJour?.Dispose();
         FermerZone();
     }
