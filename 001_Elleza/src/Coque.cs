@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Elleza.Core.Assistants;
 using Elleza.Core.Coque;
 using Elleza.Core.Services;
 using Elleza.Services;
@@ -112,7 +113,40 @@ public sealed partial class Coque
                 _principale?.AppliquerTheme(t.Clair);
                 _assistant?.AppliquerTheme(t.Clair);
                 break;
+            case MessagePage.Assistants a:
+                fenetre.Envoyer(MessageFenetre.Reponse(a.Id, ClientsIa.Tous.Select(c => new
+                {
+                    cle = c.Cle,
+                    nom = c.Nom,
+                    branche = a.Adresse is not null && DeclarationsIa.Poste.Branche(c.Client, a.Adresse),
+                }).ToList()));
+                break;
+            case MessagePage.Brancher b:
+                _ = BrancherAsync(fenetre, b);
+                break;
         }
+    }
+
+    /// <summary>Branche un client IA à l'adresse d'un assistant de ce serveur, et dit à la page ce qu'il en est.</summary>
+    private async Task BrancherAsync(FenetreWeb fenetre, MessagePage.Brancher b)
+    {
+        object reponse;
+        if (!ClientsIa.AdresseAdmise(b.Adresse, _serveur))
+            reponse = new { ok = false, erreur = "adresse refusée : " + b.Adresse.AbsoluteUri };
+        else
+        {
+            try
+            {
+                await DeclarationsIa.Poste.BrancherAsync(b.Client, b.Adresse, b.Jeton);
+                reponse = new { ok = true };
+            }
+            catch (Exception e)
+            {
+                Journal.Ecrire("brancher " + ClientsIa.Cle(b.Client), e);
+                reponse = new { ok = false, erreur = e.Message };
+            }
+        }
+        fenetre.Envoyer(MessageFenetre.Reponse(b.Id, reponse));
     }
 
     /// <summary>Fait ce qu'une action du bureau demande.</summary>
