@@ -59,8 +59,11 @@ public sealed partial class Coque
         _principale.Arrivee += SurArrivee;
         _principale.Message += SurMessage;
         _assistant.Message += SurMessage;
-        await _principale.DemarrerAsync(environnement, _serveur, () => _serveur, Pont);
-        await _assistant.DemarrerAsync(environnement, Navigation.Assistant(_serveur), () => _serveur, Pont);
+        // Une vue WebView2 peut attendre que sa fenêtre soit chargée, donc montrée : l'action du lancement
+        // n'attend pas les vues, ce qu'elle leur envoie patiente dans leurs files.
+        var vues = Task.WhenAll(
+            _principale.DemarrerAsync(environnement, _serveur, () => _serveur, Pont),
+            _assistant.DemarrerAsync(environnement, Navigation.Assistant(_serveur), () => _serveur, Pont));
 
         _misesAJour = MisesAJour.Creer(_ui, _reglages, Enregistrer, AuReposAsync, () => App.Courante.Quitter());
         DemarrerZone();
@@ -68,6 +71,7 @@ public sealed partial class Coque
             route => SurUiAsync(() => Task.FromResult(Repondre(route))));
         _local.Demarrer();
         Agir(action);
+        await vues;
     }
 
     /// <summary>Au repos : aucune fenêtre au premier plan, et aucune occupée.</summary>
