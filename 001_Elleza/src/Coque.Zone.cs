@@ -77,19 +77,12 @@ public sealed partial class Coque
     /// <summary>Ajoute l'icône (NIM_ADD, en version 4), ou met son infobulle à jour (NIM_MODIFY).</summary>
     private void PoserIcone(uint message)
     {
-        var donnees = new Win32.NOTIFYICONDATA
-        {
-            cbSize = Marshal.SizeOf<Win32.NOTIFYICONDATA>(),
-            hWnd = _fenetreZone,
-            uID = ZoneNotification.Identifiant,
-            uFlags = Win32.NIF_MESSAGE | Win32.NIF_ICON | Win32.NIF_TIP | Win32.NIF_SHOWTIP,
-            uCallbackMessage = ZoneNotification.MessageRappel,
-            hIcon = _icone,
-            szTip = ZoneNotification.Infobulle($"Elleza · {_serveur.Host}"),
-            szInfo = "",
-            szInfoTitle = "",
-            uVersion = Win32.NOTIFYICON_VERSION_4,
-        };
+        var donnees = Donnees();
+        donnees.uFlags = Win32.NIF_MESSAGE | Win32.NIF_ICON | Win32.NIF_TIP | Win32.NIF_SHOWTIP;
+        donnees.uCallbackMessage = ZoneNotification.MessageRappel;
+        donnees.hIcon = _icone;
+        donnees.szTip = ZoneNotification.Infobulle($"Elleza · {_serveur.Host}");
+        donnees.uVersion = Win32.NOTIFYICON_VERSION_4;
         if (!Win32.Shell_NotifyIcon(message, ref donnees)) return;
         if (message == Win32.NIM_ADD)
         {
@@ -97,6 +90,17 @@ public sealed partial class Coque
             IconePresente = true;
         }
     }
+
+    /// <summary>Ce qui désigne notre icône : la fenêtre et l'identifiant.</summary>
+    private Win32.NOTIFYICONDATA Donnees() => new()
+    {
+        cbSize = Marshal.SizeOf<Win32.NOTIFYICONDATA>(),
+        hWnd = _fenetreZone,
+        uID = ZoneNotification.Identifiant,
+        szTip = "",
+        szInfo = "",
+        szInfoTitle = "",
+    };
 
     private nint Procedure(nint hwnd, uint message, nint wParam, nint lParam)
     {
@@ -204,15 +208,7 @@ public sealed partial class Coque
     {
         if (_fenetreZone == 0) return;
         foreach (var r in ZoneNotification.Raccourcis) Win32.UnregisterHotKey(_fenetreZone, r.Identifiant);
-        var donnees = new Win32.NOTIFYICONDATA
-        {
-            cbSize = Marshal.SizeOf<Win32.NOTIFYICONDATA>(),
-            hWnd = _fenetreZone,
-            uID = ZoneNotification.Identifiant,
-            szTip = "",
-            szInfo = "",
-            szInfoTitle = "",
-        };
+        var donnees = Donnees();
         Win32.Shell_NotifyIcon(Win32.NIM_DELETE, ref donnees);
         IconePresente = false;
         Win32.DestroyIcon(_icone);

@@ -153,8 +153,8 @@ public class TextesEtReglagesTests
         Assert.Equal((r.Serveur, r.Theme, r.Appareil), (lu.Serveur, lu.Theme, lu.Appareil));
         File.WriteAllText(chemin, """{"appareil":" "}""");
         Assert.StartsWith("bureau-windows-", Reglages.Charger(chemin).Appareil);
-        File.WriteAllText(chemin, "null");
-        Assert.Equal("moi", Reglages.Charger(chemin).PorteeTableau);
+        File.WriteAllText(chemin, "{abîmé");
+        Assert.Null(Reglages.Charger(chemin).Serveur);
     }
 
     [Fact]
