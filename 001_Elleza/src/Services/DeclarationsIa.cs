@@ -37,10 +37,10 @@ public sealed class DeclarationsIa
     };
 
     /// <summary>Le contenu du fichier ; null s'il est absent.</summary>
-    private string? Lire(Client client) => File.Exists(Fichier(client)) ? File.ReadAllText(Fichier(client)) : null;
+    private static string? Lire(string fichier) => File.Exists(fichier) ? File.ReadAllText(fichier) : null;
 
     /// <summary>La déclaration du client nomme-t-elle déjà l'adresse ?</summary>
-    public bool Branche(Client client, Uri adresse) => ClientsIa.Branche(Lire(client), adresse);
+    public bool Branche(Client client, Uri adresse) => ClientsIa.Branche(Lire(Fichier(client)), adresse);
 
     /// <summary>
     /// Branche le client à l'adresse. Un fichier que ClientsIa refuse reste tel quel : FormatException.
@@ -61,7 +61,8 @@ public sealed class DeclarationsIa
             return;
         }
 
-        var existant = Lire(client);
+        var fichier = Fichier(client);
+        var existant = Lire(fichier);
         var contenu = client switch
         {
             Client.ClaudeDesktop => ClientsIa.ClaudeDesktop(existant, Environment.ProcessPath!, adresse, jeton),
@@ -69,7 +70,7 @@ public sealed class DeclarationsIa
             Client.VsCode => ClientsIa.VsCode(existant, adresse, jeton),
             _ => ClientsIa.Codex(existant, adresse, jeton),
         };
-        Directory.CreateDirectory(Path.GetDirectoryName(Fichier(client))!);
-        await File.WriteAllTextAsync(Fichier(client), contenu);
+        Directory.CreateDirectory(Path.GetDirectoryName(fichier)!);
+        await File.WriteAllTextAsync(fichier, contenu);
     }
 }
