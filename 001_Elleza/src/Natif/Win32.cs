@@ -11,7 +11,7 @@ internal static class Win32
     public const int SW_RESTORE = 9;
 
     // Messages et constantes de la zone de notification, du menu et des raccourcis.
-    public const uint WM_COMMAND = 0x0111, WM_HOTKEY = 0x0312, WM_NULL = 0x0000;
+    public const uint WM_HOTKEY = 0x0312, WM_NULL = 0x0000;
     public const uint NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2, NIM_SETVERSION = 4;
     public const uint NIF_MESSAGE = 0x01, NIF_ICON = 0x02, NIF_TIP = 0x04, NIF_SHOWTIP = 0x80;
     public const uint NOTIFYICON_VERSION_4 = 4;
