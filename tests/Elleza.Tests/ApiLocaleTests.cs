@@ -67,6 +67,11 @@ public class ApiLocaleTests
     [InlineData("POST", "/api/connexion", "", 403)]
     [InlineData("POST", "/api/connexion/code", "", 403)]
     [InlineData("GET", "/api/../etat", "", 403)]
+    [InlineData("GET", "/api/%73ecurite/jetons", "", 403)]
+    [InlineData("GET", "/api/Securite/jetons", "", 403)]
+    [InlineData("GET", "/api/%2E%2e/etat", "", 403)]
+    [InlineData("GET", "/api/%2e/securite", "", 403)]
+    [InlineData("GET", "/api/.\\securite", "", 403)]
     [InlineData("GET", "/autre", "", 404)]
     public void Router_refuse(string methode, string cible, string corps, int statut) =>
         Assert.Equal(statut, Assert.IsType<Route.Erreur>(Router(Tete(methode, cible), corps)).Statut);

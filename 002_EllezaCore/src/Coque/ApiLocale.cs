@@ -186,11 +186,15 @@ public static class ApiLocale
             default:
                 if (r.Chemin.StartsWith("/api/", StringComparison.Ordinal))
                 {
-                    // Les routes de sécurité du compte restent celles de la page dédiée.
-                    if (r.Chemin.StartsWith("/api/securite", StringComparison.Ordinal)
-                        || r.Chemin is "/api/connexion" or "/api/deconnexion"
-                        || r.Chemin.StartsWith("/api/connexion/", StringComparison.Ordinal)
-                        || r.Chemin.Contains("..", StringComparison.Ordinal))
+                    // Les routes de sécurité du compte restent celles de la page dédiée. Le chemin
+                    // est contrôlé décodé et sans casse, comme l'espace le lira ; un segment « . »
+                    // ou « .. » y est refusé, car l'adresse relayée les résout.
+                    var chemin = Uri.UnescapeDataString(r.Chemin).Replace('\\', '/').ToLowerInvariant();
+                    if (chemin.StartsWith("/api/securite", StringComparison.Ordinal)
+                        || chemin is "/api/connexion" or "/api/deconnexion"
+                        || chemin.StartsWith("/api/connexion/", StringComparison.Ordinal)
+                        || chemin.Contains("..", StringComparison.Ordinal)
+                        || chemin.Contains("/./", StringComparison.Ordinal))
                         return new Route.Erreur(403, "route_refusee",
                             "les routes de sécurité du compte restent celles de la page Sécurité");
                     // The raw target is forwarded, so the query string goes through unchanged.
