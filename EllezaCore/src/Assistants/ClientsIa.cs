@@ -6,7 +6,7 @@ using Elleza.Core.Coque;
 namespace Elleza.Core.Assistants;
 
 /// <summary>
-/// Les assistants que l'on branche au Elleza (§9 ter.32), et ce qu'il faut écrire
+/// Les assistants que l'on branche au Elleza, et ce qu'il faut écrire
 /// chez chacun pour qu'ils y soient admis.
 /// </summary>
 /// <remarks>
@@ -150,7 +150,7 @@ public static class ClientsIa
     /// <remarks>
     /// Un fichier vide ou absent devient un fichier neuf ; un fichier qui n'est pas du
     /// JSON, ou dont la clé voulue n'est pas un objet, n'est pas écrasé — on ne remplace
-    /// pas ce qu'on ne comprend pas (§6.3). L'ordre des autres serveurs est gardé.
+    /// pas ce qu'on ne comprend pas. L'ordre des autres serveurs est gardé.
     /// </remarks>
     private static string Fusionner(string? existant, string cle, JsonObject serveur)
     {

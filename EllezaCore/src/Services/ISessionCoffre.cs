@@ -1,7 +1,7 @@
 namespace Elleza.Core.Services;
 
 /// <summary>
-/// La session d'un serveur, là où l'écrire ne dépend pas du système (§4.4).
+/// La session d'un serveur, là où l'écrire ne dépend pas du système.
 /// </summary>
 public interface ISessionCoffre
 {
