@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using Elleza.Core.Services;
 using Elleza.Services;
-using Environnement = System.Environment;
 using Microsoft.UI.Dispatching;
 using Microsoft.Windows.ApplicationModel.Resources;
 using Textes = Elleza.Core.Textes;
@@ -64,7 +63,7 @@ public partial class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataPr
 
         // Skips the first argument, which is the executable path, and keeps only what the launch
         // asked for.
-        var action = ActionsBureau.Lire(Environnement.GetCommandLineArgs().Skip(1));
+        var action = ActionsBureau.Lire(Environment.GetCommandLineArgs().Skip(1));
         _coque = new Coque(Ui);
         // Not awaited so OnLaunched returns at once; failures are caught and logged inside
         // DemarrerAsync, which then quits.

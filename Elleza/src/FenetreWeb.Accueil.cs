@@ -186,9 +186,9 @@ public partial class FenetreWeb
             return;
         }
 
-        if (_reglages.Place(Nom) is { } place && Tient(place.Item1, place.Item2, place.Item3, place.Item4))
+        if (_reglages.Place(Nom) is { } place && Tient(place.X, place.Y, place.Largeur, place.Hauteur))
         {
-            AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(place.Item1, place.Item2, place.Item3, place.Item4));
+            AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(place.X, place.Y, place.Largeur, place.Hauteur));
             return;
         }
 

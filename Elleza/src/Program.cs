@@ -27,22 +27,22 @@ public static class Program
 
         // Must run before any WinRT call below.
         WinRT.ComWrappersSupport.InitializeComWrappers();
-        Natif.Win32.SetCurrentProcessExplicitAppUserModelID(Identifiant);
+        Win32.SetCurrentProcessExplicitAppUserModelID(Identifiant);
         Journal.Trace("main");
         // Instance unique : un 2ᵉ lancement est redirigé vers l'instance déjà ouverte.
         // Instance isolée en essai.
-        var generique = AppInstance.FindOrRegisterForKey(Chemins.Isole
+        var principale = AppInstance.FindOrRegisterForKey(Chemins.Isole
             ? "si.elleza.bureau.essai" : Identifiant);
-        Journal.Trace("instance courante : " + generique.IsCurrent);
-        if (!generique.IsCurrent)
+        Journal.Trace("instance courante : " + principale.IsCurrent);
+        if (!principale.IsCurrent)
         {
             // Redirection dans un fil dédié borné (10 s). En cas de timeout,
             // on sort quand même.
-            Rediriger(AppInstance.GetCurrent().GetActivatedEventArgs(), generique);
+            Rediriger(AppInstance.GetCurrent().GetActivatedEventArgs(), principale);
             return 0;
         }
         // Activations arriving before App.Courante is set are dropped by the null check.
-        generique.Activated += (_, e) => App.Courante?.SurActivationRedirigee(e);
+        principale.Activated += (_, e) => App.Courante?.SurActivationRedirigee(e);
         Application.Start(p =>
         {
             // Installed before App is built, so awaits inside App resume on the UI thread.

@@ -178,7 +178,7 @@ public static class ClientsIa
     /// <summary>
     /// The \z anchor, unlike $, rejects a token followed by a trailing newline.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex FormeJeton =
+    private static readonly Regex FormeJeton =
         new(@"^ck_[A-Za-z0-9_-]{43}\z", RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -70,18 +70,18 @@ public static class ApiLocale
             // The first empty line ends the head; anything after it is ignored here.
             if (ligne.Length == 0)
                 break;
-            var deux = ligne.IndexOf(':');
+            var deuxPoints = ligne.IndexOf(':');
             // A line with no colon, or one starting with a colon (empty name), rejects the whole
             // head.
-            if (deux <= 0)
+            if (deuxPoints <= 0)
                 return null;
-            var nom = ligne[..deux].Trim();
+            var nom = ligne[..deuxPoints].Trim();
             // A second Host or Authorization rejects the head, so the checks never see two
             // candidates. Any other repeated header keeps its last value.
             if (entetes.ContainsKey(nom) && nom.Equals("Host", StringComparison.OrdinalIgnoreCase)
                 || entetes.ContainsKey(nom) && nom.Equals("Authorization", StringComparison.OrdinalIgnoreCase))
                 return null;
-            entetes[nom] = ligne[(deux + 1)..].Trim();
+            entetes[nom] = ligne[(deuxPoints + 1)..].Trim();
         }
 
         // With no Content-Length the body length is 0.
