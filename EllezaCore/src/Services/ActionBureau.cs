@@ -1,3 +1,5 @@
+using Elleza.Core.Coque;
+
 namespace Elleza.Core.Services;
 
 /// <summary>
@@ -52,9 +54,9 @@ public sealed record ActionBureau(string Nom, string? Texte = null)
         if (mots.Count == 1 && Actions.Contains(verbe)) return new ActionBureau(verbe);
 
         var texte = string.Join(' ', mots).Trim();
-        // Free text is cut to 2000 characters, so 2500 characters of arguments keep the first
-        // 2000.
-        if (texte.Length > 2000) texte = texte[..2000];
+        // Free text is cut to ApiLocale.TexteMax characters, the length /dire accepts for the same
+        // "dire" action.
+        if (texte.Length > ApiLocale.TexteMax) texte = texte[..ApiLocale.TexteMax];
         return texte.Length == 0 ? null : new ActionBureau("dire", texte);
     }
 
